@@ -41,7 +41,7 @@ namespace ProgramTests
         }
 
         [Fact]
-        public void StpMemoryLeakPrintsBufferSizes()
+        public void StpMemoryLeakPrintsBufferSizesUntilCtrlC()
         {
             using Process process = Run("StpMemoryLeak");
             for (int sizes = 0; sizes < 5;)
@@ -54,7 +54,12 @@ namespace ProgramTests
                 }
             }
 
-            process.Kill();
+            Process.Start("kill", "-INT " + process.Id).WaitForExit();
+
+            Assert.True(process.WaitForExit(30000), "not stopped in time");
+            process.WaitForExit();
+            Assert.Equal(0, process.ExitCode);
+            Assert.Equal("Thread pool stopped", _lines.Last());
         }
     }
 }

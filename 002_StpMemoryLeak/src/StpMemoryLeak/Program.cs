@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 
 namespace StpMemoryLeak
 {
@@ -10,7 +11,11 @@ namespace StpMemoryLeak
 
             Console.WriteLine("Start time: {0}", DateTime.Now.ToString());
 
+            ManualResetEventSlim stopped = new ManualResetEventSlim();
+            Console.CancelKeyPress += (sender, e) => { e.Cancel = true; host.Stop(); stopped.Set(); };
+
             host.Start();
+            stopped.Wait();
         }
     }
 }
