@@ -92,13 +92,13 @@ namespace StpMemoryLeak
             }
             else
             {
-                WIGStartInfo stpStartInfo = new WIGStartInfo()
+                WIGStartInfo wigStartInfo = new WIGStartInfo()
                 {
                     DisposeOfStateObjects = true
                 };
 
                 // create a new group
-                wig = _smartThreadPool.CreateWorkItemsGroup(concurrency, stpStartInfo);
+                wig = _smartThreadPool.CreateWorkItemsGroup(concurrency, wigStartInfo);
                 wig.Name = contextId.ToString();
 
                 _workItemGroupList.Add(contextId, wig);
@@ -133,7 +133,7 @@ namespace StpMemoryLeak
                 wig = GetWorkItemGroup(GetWorkItemGroupID(), 1);
             }
 
-            IWorkItemResult iwir = wig.QueueWorkItem(wiBroadcast
+            wig.QueueWorkItem(wiBroadcast
                 , null
                 , wiPostExecute
                 , CallToPostExecute.WhenWorkItemNotCanceled);
@@ -162,7 +162,7 @@ namespace StpMemoryLeak
 
         private void DoWorkPostExecute(IWorkItemResult result)
         {
-            Console.WriteLine("Buff Size: {0}", ((List<byte[]>)((IWorkItemResult<object>)result).Result).Count);
+            Console.WriteLine("Buff Size: {0}", ((List<byte[]>)result.Result).Count);
         }
 
         private void wig_OnIdle(IWorkItemsGroup workItemsGroup)
